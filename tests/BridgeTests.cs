@@ -26,7 +26,13 @@ public class BridgeTests
             return replies;
         }
     }
-    static string SelfTest(string line) { return Assert.Single(Run("--selftest", line)); }
+    /// <summary>
+    /// Sends every case's request to one self-test run and expects each case's reply in order.
+    /// </summary>
+    static void SelfTest(params (string request, string reply)[] cases)
+    {
+        Assert.Equal(cases.Select(c => c.reply), Run("--selftest", cases.Select(c => c.request).ToArray()));
+    }
 
     [Fact]
     public void HelloAnswersWithProtocolAndBuild()
@@ -56,5 +62,69 @@ public class BridgeTests
         Assert.Equal("{\"phase\":\"error\",\"code\":\"adapter-rejected\",\"message\":\"Invalid session.\",\"requestId\":4,\"complete\":true}", replies[3]);
         Assert.Equal("{\"phase\":\"error\",\"code\":\"emulator-closed\",\"message\":\"Emulator closed.\",\"requestId\":5,\"complete\":true}", replies[4]);
         Assert.Equal("{\"phase\":\"error\",\"code\":\"adapter-rejected\",\"message\":\"Emulator process mismatch.\",\"requestId\":6,\"complete\":true}", replies[5]);
+    }
+
+    [Fact]
+    public void ClassifyTakesTheFirstRuleThatMatches()
+    {
+        SelfTest(("""{"fn":"classify","message":"Traversal server timed out"}""", """{"ok":true,"result":"traversal-failed"}"""),
+            ("""{"fn":"classify","message":"Could not reach the TRAVERSAL server"}""", """{"ok":true,"result":"traversal-failed"}"""),
+            ("""{"fn":"classify","message":"Something else went wrong"}""", """{"ok":true,"result":"unknown"}"""));
+    }
+
+    [Fact]
+    public void BufferFollowsTheWorstReadablePing()
+    {
+        SelfTest(("""{"fn":"buffer","pings":["100 ms","40"]}""", """{"ok":true,"result":9}"""),
+            ("""{"fn":"buffer","pings":["n/a",""]}""", """{"ok":true,"result":2}"""),
+            ("""{"fn":"buffer","pings":["2500","30"]}""", """{"ok":true,"result":4}"""),
+            ("""{"fn":"buffer","pings":["1000"]}""", """{"ok":true,"result":60}"""));
+    }
+
+    [Fact]
+    public void ModalPicksTheActionForKnownDialogs()
+    {
+        SelfTest(("""{"fn":"modal","system":"wii","title":"Connection","texts":["Traversal"]}""", """{"ok":true,"result":null}"""),
+            ("""{"fn":"modal","system":"3ds","title":"Error","texts":["Incorrect password. Try again."]}""", """{"ok":true,"result":{"code":"wrong-password","message":"Incorrect password. Try again.","button":"OK"}}"""),
+            ("""{"fn":"modal","system":"3ds","title":"Error","texts":["Something else"]}""", """{"ok":true,"result":null}"""),
+            ("""{"fn":"modal","system":"wii","title":"NKit Warning","texts":[]}""", """{"ok":true,"result":{"button":"OK","accept":"I am aware of the risks"}}"""),
+            ("""{"fn":"modal","system":"gamecube","title":"Question","texts":["Not all players have the game. Start anyway?"]}""", """{"ok":true,"result":{"message":"Not all players have the game. Start anyway?","button":"No","notice":"game-mismatch"}}"""),
+            ("""{"fn":"modal","system":"wii","title":"Traversal Error","texts":[]}""", """{"ok":true,"result":{"code":"traversal-failed","message":"Traversal Error","button":"OK"}}"""));
+    }
+
+    [Fact]
+    public void PlayersAreBuiltFromTheGridOrInReadingOrder()
+    {
+        // Trusted headers in their own order, grid placement and an empty row skipped.
+        SelfTest(("""{"fn":"players","role":"host","startEnabled":true,"headers":["Player","Ping","Game Status"],"cells":[{"name":"Ann","row":0,"column":0},{"name":"20","row":0,"column":1},{"name":"OK","row":0,"column":2},{"name":"","row":1,"column":0},{"name":"Bob","row":2,"column":0},{"name":"30","row":2,"column":1},{"name":"OK","row":2,"column":2}]}""",
+                """{"ok":true,"result":{"players":[{"name":"Ann","status":"ok","statusText":"OK","ping":"20","mapping":"","revision":""},{"name":"Bob","status":"ok","statusText":"OK","ping":"30","mapping":"","revision":""}],"canStart":true}}"""),
+            // One header alone isn't trusted, and one cell without coordinates places all in reading order.
+            ("""{"fn":"players","role":"host","startEnabled":true,"headers":["Player"],"cells":[{"name":"Cid"},{"name":"Wrong hash"},{"name":"50"},{"name":""},{"name":"r1"},{"name":"Dee","row":0,"column":0}]}""",
+                """{"ok":true,"result":{"players":[{"name":"Cid","status":"wrong-hash","statusText":"Wrong hash","ping":"50","mapping":"","revision":"r1"},{"name":"Dee","status":"unknown","statusText":"","ping":"","mapping":"","revision":""}],"canStart":false}}"""));
+    }
+
+    [Fact]
+    public void GameIsChosenByIdThenByUniqueName()
+    {
+        SelfTest(("""{"fn":"game","names":["Game A (GALE01)","Game B (GMSE01)"],"gameId":" gmse01 "}""", """{"ok":true,"result":{"index":1,"onlyItem":false}}"""),
+            ("""{"fn":"game","names":["Game (GALE01), Revision 1","Game (GALE01)"],"gameId":"GALE01"}""", """{"ok":true,"result":{"index":1,"onlyItem":false}}"""),
+            ("""{"fn":"game","names":["Other (GMSE01)","Some Game: Two (ABCD01)"],"game":"Some Game: Two"}""", """{"ok":true,"result":{"index":1,"onlyItem":false}}"""),
+            ("""{"fn":"game","names":["Game (GALE01)","Game (GALE02)"],"game":"Game"}""", """{"ok":true,"result":{"index":-1,"onlyItem":false}}"""),
+            ("""{"fn":"game","names":["Anything"],"game":"Else"}""", """{"ok":true,"result":{"index":0,"onlyItem":true}}"""),
+            ("""{"fn":"game","names":["Game (GALE01)"],"gameId":"GMSE01","game":"Game"}""", """{"ok":true,"result":{"index":-1,"onlyItem":false}}"""));
+    }
+
+    [Fact]
+    public void AddressMembersCodesAndUnknownFunctions()
+    {
+        var replies = Run("--selftest", """{"fn":"address","address":"1A2B3C4D"}""", """{"fn":"address","address":"127.0.0.1:24872"}""",
+            """{"fn":"address","address":"[::1]:24872"}""", """{"fn":"address","address":"host.example:24872"}""",
+            """{"fn":"members","title":"Room (3/8 members) - connected"}""", """{"fn":"members","title":"Room (3/8 members) - connecting"}""",
+            """{"fn":"codes"}""", """{"fn":"nothing"}""");
+        Assert.Equal(new[] { """{"ok":true,"result":"dolphin-code"}""", """{"ok":true,"result":"direct"}""", """{"ok":true,"result":"direct"}""", """{"ok":true,"result":""}""",
+            """{"ok":true,"result":{"count":3,"max":8}}""", """{"ok":true,"result":null}""" }, replies.Take(6));
+        Assert.StartsWith("""{"ok":true,"result":["name-collision",""", replies[6]);
+        Assert.EndsWith(""","adapter-rejected","unknown"]}""", replies[6]);
+        Assert.Equal("""{"ok":false,"error":"Unknown self-test function."}""", replies[7]);
     }
 }
