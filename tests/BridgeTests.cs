@@ -117,14 +117,15 @@ public class BridgeTests
     [Fact]
     public void AddressMembersCodesAndUnknownFunctions()
     {
-        var replies = Run("--selftest", """{"fn":"address","address":"1A2B3C4D"}""", """{"fn":"address","address":"127.0.0.1:24872"}""",
-            """{"fn":"address","address":"[::1]:24872"}""", """{"fn":"address","address":"host.example:24872"}""",
-            """{"fn":"members","title":"Room (3/8 members) - connected"}""", """{"fn":"members","title":"Room (3/8 members) - connecting"}""",
-            """{"fn":"codes"}""", """{"fn":"nothing"}""");
-        Assert.Equal(new[] { """{"ok":true,"result":"dolphin-code"}""", """{"ok":true,"result":"direct"}""", """{"ok":true,"result":"direct"}""", """{"ok":true,"result":""}""",
-            """{"ok":true,"result":{"count":3,"max":8}}""", """{"ok":true,"result":null}""" }, replies.Take(6));
-        Assert.StartsWith("""{"ok":true,"result":["name-collision",""", replies[6]);
-        Assert.EndsWith(""","adapter-rejected","unknown"]}""", replies[6]);
-        Assert.Equal("""{"ok":false,"error":"Unknown self-test function."}""", replies[7]);
+        SelfTest(("""{"fn":"address","address":"1A2B3C4D"}""", """{"ok":true,"result":"dolphin-code"}"""),
+            ("""{"fn":"address","address":"127.0.0.1:24872"}""", """{"ok":true,"result":"direct"}"""),
+            ("""{"fn":"address","address":"[::1]:24872"}""", """{"ok":true,"result":"direct"}"""),
+            ("""{"fn":"address","address":"host.example:24872"}""", """{"ok":true,"result":""}"""),
+            ("""{"fn":"members","title":"Room (3/8 members) - connected"}""", """{"ok":true,"result":{"count":3,"max":8}}"""),
+            ("""{"fn":"members","title":"Room (3/8 members) - connecting"}""", """{"ok":true,"result":null}"""),
+            ("""{"fn":"nothing"}""", """{"ok":false,"error":"Unknown self-test function."}"""));
+        var codes = Assert.Single(Run("--selftest", """{"fn":"codes"}"""));
+        Assert.StartsWith("""{"ok":true,"result":["name-collision",""", codes);
+        Assert.EndsWith(""","adapter-rejected","unknown"]}""", codes);
     }
 }
