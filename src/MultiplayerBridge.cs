@@ -650,7 +650,7 @@ internal class MultiplayerBridge {
         // start stay refused.
         int pid; long hwnd; if (!int.TryParse(Str(request, "pid"), out pid) || pid <= 0 || !long.TryParse(Str(request, "hwnd"), out hwnd)) throw new BridgeException("adapter-rejected", "Invalid session.");
         Process process; try { process = Process.GetProcessById(pid); } catch (ArgumentException) { throw new BridgeException("emulator-closed", "Emulator closed."); }
-        string actualExe; try { actualExe = process.MainModule.FileName; } catch (Exception) { throw new BridgeException("adapter-rejected", "Emulator process mismatch."); }
+        string actualExe; try { actualExe = process.MainModule.FileName; } catch (Exception) { throw new BridgeException("adapter-rejected", "Emulator process mismatch."); } finally { process.Dispose(); }
         // The executable path must equal the expected one, ignoring case.
         if (!string.Equals(actualExe, Str(request, "exe"), StringComparison.OrdinalIgnoreCase)) throw new BridgeException("adapter-rejected", "Emulator process mismatch.");
         var window = new IntPtr(hwnd); uint owner; GetWindowThreadProcessId(window, out owner);
