@@ -279,7 +279,7 @@ internal class MultiplayerBridge {
         IntPtr hwnd = new IntPtr(owner.Current.NativeWindowHandle);
         uint actual; GetWindowThreadProcessId(hwnd, out actual);
         // Mouse input is only posted to windows owned by the emulator process.
-        if ((long)actual != Pid) throw new BridgeException("adapter-rejected", "Multiplayer menu belongs to a different process.");
+        if (actual != Pid) throw new BridgeException("adapter-rejected", "Multiplayer menu belongs to a different process.");
         Point p = new Point { X = (int)(r.Left + r.Width / 2), Y = (int)(r.Top + r.Height / 2) };
         // ScreenToClient converts to the owner's client coordinates. The 0..32767 range keeps both
         // values inside the 16-bit halves of the mouse-message lParam, so the packing below cannot
@@ -655,7 +655,7 @@ internal class MultiplayerBridge {
         if (!string.Equals(actualExe, Str(request, "exe"), StringComparison.OrdinalIgnoreCase)) throw new BridgeException("adapter-rejected", "Emulator process mismatch.");
         var window = new IntPtr(hwnd); uint owner; GetWindowThreadProcessId(window, out owner);
         // The given window must exist and belong to the same process id.
-        if (window == IntPtr.Zero || (long)owner != pid) throw new BridgeException("adapter-rejected", "Emulator window mismatch.");
+        if (window == IntPtr.Zero || owner != pid) throw new BridgeException("adapter-rejected", "Emulator window mismatch.");
         string system = Str(request, "system"), role = Str(request, "role"); object rawGame = request.ContainsKey("game") ? request["game"] : null;
         if (!new[] { "3ds", "gamecube", "wii" }.Contains(system) || !new[] { "join", "host" }.Contains(role)) throw new BridgeException("adapter-rejected", "Invalid session.");
         Pid = pid; MainWindow = window; SystemName = system; Role = role;
