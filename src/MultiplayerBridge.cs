@@ -507,10 +507,10 @@ internal class MultiplayerBridge {
         if (modal != null) { Connected = false; EmitError(modal.Code, modal.Message); return; }
         if (SystemName == "3ds") {
             // Include hidden windows while the launcher hides the emulator.
-            var azaharWindow = ReadConfirmed(() => AzaharRoomTitle(LauncherHidden()));
-            if (azaharWindow == null && Connected) { Connected = false; EmitError("connection-lost", "Connection to the room is no longer confirmed. Reconnect to continue."); return; }
-            Connected = azaharWindow != null;
-            var report = Reply("phase", Connected ? "connected" : "connecting", "details", azaharWindow != null ? new[] { azaharWindow } : new string[0], "members", ParseMembers(azaharWindow));
+            var roomTitle = ReadConfirmed(() => AzaharRoomTitle(LauncherHidden()));
+            if (roomTitle == null && Connected) { Connected = false; EmitError("connection-lost", "Connection to the room is no longer confirmed. Reconnect to continue."); return; }
+            Connected = roomTitle != null;
+            var report = Reply("phase", Connected ? "connected" : "connecting", "details", roomTitle != null ? new[] { roomTitle } : new string[0], "members", ParseMembers(roomTitle));
             AttachNotice(report); Emit(report);
             return;
         }
@@ -528,8 +528,8 @@ internal class MultiplayerBridge {
         string address = HostAddress(room);
         // Playing is detected by a Stop button in the main emulator window.
         bool playing = Named("Stop", ControlType.Button, AutomationElement.FromHandle(MainWindow)) != null;
-        bool canStart = Role == "host" && Named("Start", ControlType.Button, room) != null;
-        var reply = Reply("phase", playing ? "playing" : "connected", "canStart", CanStart(Role, canStart, players, playing), "players", players, "details", details, "address", address, "addressKind", AddressKind(address));
+        bool startEnabled = Role == "host" && Named("Start", ControlType.Button, room) != null;
+        var reply = Reply("phase", playing ? "playing" : "connected", "canStart", CanStart(Role, startEnabled, players, playing), "players", players, "details", details, "address", address, "addressKind", AddressKind(address));
         var buffer = TuneBuffer(room, players, playing); if (buffer != null) reply["buffer"] = buffer;
         AttachNotice(reply); Emit(reply);
     }
@@ -685,9 +685,9 @@ internal class MultiplayerBridge {
                 Emit(Reply("phase", "connected", "notice", Notice("game-mismatch")));
                 return;
             }
-            AutomationElement launcher = null;
-            try { launcher = AutomationElement.FromHandle(MainWindow); } catch (ElementNotAvailableException) { }
-            if (launcher != null && Named("Stop", ControlType.Button, launcher) != null) break;
+            AutomationElement emulator = null;
+            try { emulator = AutomationElement.FromHandle(MainWindow); } catch (ElementNotAvailableException) { }
+            if (emulator != null && Named("Stop", ControlType.Button, emulator) != null) break;
         }
         Emit(Reply("phase", "starting"));
     }
